@@ -1,4 +1,4 @@
-using SendLog.Log;
+using PeldeRia.Log;
 using JDEncryptUtilWrap;
 using System;
 using System.ComponentModel;

@@ -6,6 +6,30 @@ namespace PeldeRia.Log
 {
 	public class FileLogger : ILogSink, ILogSink2
 	{
+		public FileLogger()
+		{
+		}
+		/// <summary>
+		/// Writes to strFileName through BkLogFile, as Init does with that Path.
+		/// </summary>
+		public FileLogger(string strFileName)
+		{
+			NameValueCollection setting = new NameValueCollection();
+			setting["Path"] = strFileName;
+			Init(setting);
+		}
+		public void Log(LogLevel level, string strMessage, Exception exception = null)
+		{
+			LogEntry entry = new LogEntry();
+			entry.Level = (int)level;
+			entry.Message = strMessage;
+			entry.Except = exception;
+			Report(entry, (NameValueCollection)null);
+		}
+		public void Dispose()
+		{
+			Fini();
+		}
 		/// <summary>
 		/// One lock shared by both static writers, so their file writes are serialised across
 		/// threads.

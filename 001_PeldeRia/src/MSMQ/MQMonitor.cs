@@ -4,7 +4,6 @@ using PeldeRia.Log;
 
 namespace PeldeRia.MSMQ
 {
-	public delegate void MQMessageEventHandler(object sender, Message msg);
 	public class MQMonitor
 	{
 		public string QueueName

@@ -23,8 +23,8 @@ namespace PeldeRia.Utility
         }
 
         /// <summary>
-        /// Creates each missing folder by walking the path one backslash at a time. The part after
-        /// the last backslash is taken as a file name and is never created, so C:\a\b\x.log creates
+        /// Creates each missing folder by walking the path one separator at a time. The part after
+        /// the last separator is taken as a file name and is never created, so C:\a\b\x.log creates
         /// C:\a and C:\a\b.
         /// </summary>
         public static void EnsureFolderExists(string strFileName)
@@ -33,7 +33,7 @@ namespace PeldeRia.Utility
             int nIndex = 0;
             while (true)
             {
-                int nFind = strFileName.IndexOf('\\', nIndex);
+                int nFind = strFileName.IndexOf(Path.DirectorySeparatorChar, nIndex);
                 if (nFind < 0)
                 {
                     return;

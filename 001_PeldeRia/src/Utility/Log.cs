@@ -39,7 +39,7 @@ namespace PeldeRia.Utility
             {
                 string sPath = Assembly.GetExecutingAssembly().CodeBase;
                 if (sPath.StartsWith("file:///"))
-                    sPath = sPath.Substring(8);
+                    sPath = new Uri(sPath).LocalPath;
 
                 string sCurPath = Path.GetDirectoryName(sPath);
                 sFileName = Path.Combine(sCurPath, sFileName);
@@ -76,7 +76,7 @@ namespace PeldeRia.Utility
             {
                 string sPath = Assembly.GetExecutingAssembly().CodeBase;
                 if (sPath.StartsWith("file:///"))
-                    sPath = sPath.Substring(8);
+                    sPath = new Uri(sPath).LocalPath;
 
                 string sCurPath = Path.GetDirectoryName(sPath);
                 sFileName = Path.Combine(sCurPath, sFileName);
