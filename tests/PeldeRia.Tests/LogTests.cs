@@ -130,21 +130,12 @@ namespace PeldeRia.Tests
 		[Fact]
 		public void SinksComeFromTheCallersConfigFile()
 		{
-			AppDomain domain = AppDomain.CreateDomain("config", null, AppDomain.CurrentDomain.SetupInformation);
-			try
-			{
-				domain.DoCallBack(LogThroughConfigFile);
-				Assert.Equal(new[] { "file:0:from config" }, (string[])domain.GetData("reports"));
-			}
-			finally
-			{
-				AppDomain.Unload(domain);
-			}
+			Assert.Equal(new[] { "file:0:from config" }, (string[])TestUtil.InNewDomain(LogThroughConfigFile));
 		}
 		static void LogThroughConfigFile()
 		{
 			Logger.LogInfo("from config");
-			AppDomain.CurrentDomain.SetData("reports", Reports());
+			AppDomain.CurrentDomain.SetData("result", Reports());
 		}
 
 		// L1 and L4: with no configuration, errors go to the event log
@@ -152,17 +143,7 @@ namespace PeldeRia.Tests
 		public void WithoutConfigurationErrorsGoToTheEventLog()
 		{
 			UseNewEventLog();
-			AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
-			setup.ConfigurationFile = Path.Combine(TestUtil.TempDir(), "none.config");
-			AppDomain domain = AppDomain.CreateDomain("none", null, setup);
-			try
-			{
-				domain.DoCallBack(LogWithoutConfiguration);
-			}
-			finally
-			{
-				AppDomain.Unload(domain);
-			}
+			TestUtil.InNewDomain(LogWithoutConfiguration, Path.Combine(TestUtil.TempDir(), "none.config"));
 			Assert.Equal(new[] { "6666 Error loud" }, Events("PeldeRia.EventLogger"));
 		}
 		static void LogWithoutConfiguration()

@@ -21,6 +21,27 @@ namespace PeldeRia.Tests
 		}
 
 		/// <summary>
+		/// Runs action in a new AppDomain, as a new program reading configFile (by default the
+		/// tests' own config file), and returns what it stored as "result".
+		/// </summary>
+		public static object InNewDomain(CrossAppDomainDelegate action, string configFile = null)
+		{
+			AppDomainSetup setup = AppDomain.CurrentDomain.SetupInformation;
+			if (configFile != null)
+				setup.ConfigurationFile = configFile;
+			AppDomain domain = AppDomain.CreateDomain("test", null, setup);
+			try
+			{
+				domain.DoCallBack(action);
+				return domain.GetData("result");
+			}
+			finally
+			{
+				AppDomain.Unload(domain);
+			}
+		}
+
+		/// <summary>
 		/// Polls until the condition holds, for at most 20 seconds.
 		/// </summary>
 		public static bool WaitFor(Func<bool> condition)

@@ -21,8 +21,13 @@ namespace PeldeRia.Tests
 
 		class ScheduledTask : TaskMgr
 		{
-			public int Runs;
+			public int Runs, Ticks;
 			public bool Fail;
+			public override void OnTimer(object objSender)
+			{
+				base.OnTimer(objSender);
+				Ticks++;
+			}
 			public override DateTime OnTask()
 			{
 				Runs++;
@@ -111,6 +116,8 @@ namespace PeldeRia.Tests
 				Assert.True(task.ReadyStatus.Wait(20000));
 				Assert.Equal(1, task.Runs);
 				Assert.True(task.NextTime > DateTime.Now.AddMinutes(59));
+				// a Refresh made during a run is dropped, so it waits for the run's tick to end
+				Assert.True(TestUtil.WaitFor(() => task.Ticks > 0));
 				task.Refresh();
 				Assert.True(TestUtil.WaitFor(() => task.Runs == 2));
 			}
