@@ -109,20 +109,27 @@ namespace PeldeRia.Tests
 
 		// L9
 		[Fact]
-		public void MQMonitor2ConnectsReadsAndStops()
+		public void MQMonitor2ConnectsReadsReconnectsAndStops()
 		{
 			string strQueue = NewQueue();
 			ArrayList events = ArrayList.Synchronized(new ArrayList());
 			MQMonitor2 monitor = new MQMonitor2();
 			monitor.MQConnectEvent = (sender, fConnected) => events.Add("connect:" + fConnected);
 			monitor.MQMessageEvent = (sender, msg) => events.Add("message:" + msg.Body);
+			monitor.MQExceptionEvent = (sender, ex) => events.Add("exception");
 			monitor.Start(strQueue);
 			Assert.True(TestUtil.WaitFor(() => events.Contains("connect:True")));
 			Assert.True(monitor.Connected);
 			MQHelper.SendNativeMessage(strQueue, "L", "hello");
 			Assert.True(TestUtil.WaitFor(() => events.Contains("message:hello")));
+			// a failed read makes it connect again
+			monitor.Queue.Close();
+			Assert.True(TestUtil.WaitFor(() => events.Count == 5));
+			MQHelper.SendNativeMessage(strQueue, "L", "again");
+			Assert.True(TestUtil.WaitFor(() => events.Contains("message:again")));
 			monitor.Stop();
-			Assert.Equal(new[] { "connect:True", "message:hello", "connect:False" }, events.ToArray());
+			Assert.Equal(new[] { "connect:True", "message:hello", "exception", "connect:False", "connect:True", "message:again",
+				"exception", "connect:False" }, events.ToArray());
 			Assert.Equal("", monitor.QueueName);
 			Assert.Throws<Exception>(() => monitor.Start(""));
 		}
