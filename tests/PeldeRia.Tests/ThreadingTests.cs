@@ -160,7 +160,10 @@ namespace PeldeRia.Tests
 			try
 			{
 				Assert.True(TestUtil.WaitFor(() => lines.Count == 1));
-				File.AppendAllText(file, "第四\r\ne\r\n", big5);
+				// a line whose CRLF is not written yet is left for a later pass
+				File.AppendAllText(file, "第", big5);
+				Thread.Sleep(300);
+				File.AppendAllText(file, "四\r\ne\r\n", big5);
 				Assert.True(TestUtil.WaitFor(() => lines.Count == 3));
 			}
 			finally
@@ -169,6 +172,38 @@ namespace PeldeRia.Tests
 			}
 			Assert.Equal(new[] { "3:c", "4:第四", "5:e" }, lines.ToArray());
 			Assert.False(monitor.IsRunning());
+		}
+
+		[Fact]
+		public void FileMonitorWaitsAfterAFailedReadAndReportsNoLineTwice()
+		{
+			string file = Path.Combine(TestUtil.TempDir(), "mod.txt");
+			File.WriteAllText(file, "a\r\nb\r\n");
+			ArrayList lines = ArrayList.Synchronized(new ArrayList());
+			FileMonitor monitor = new FileMonitor(file);
+			monitor.ReadEvent += (sender, date, nCount, line) => lines.Add(nCount + ":" + line);
+			Assert.True(monitor.Start());
+			try
+			{
+				Assert.True(TestUtil.WaitFor(() => lines.Count == 2));
+				// a writer holding the file alone makes the monitor's next opens fail
+				using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+					Thread.Sleep(300);
+				File.AppendAllText(file, "c\r\n");
+				Assert.True(TestUtil.WaitFor(() => lines.Count >= 3));
+				using (new FileStream(file, FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+				{
+					Thread.Sleep(300);
+					DateTime start = DateTime.Now;
+					monitor.Stop();
+					Assert.True((DateTime.Now - start).TotalMilliseconds < 2000);
+				}
+			}
+			finally
+			{
+				monitor.Stop();
+			}
+			Assert.Equal(new[] { "1:a", "2:b", "3:c" }, lines.ToArray());
 		}
 	}
 }

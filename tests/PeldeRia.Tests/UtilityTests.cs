@@ -2,6 +2,7 @@ using System;
 using System.Data;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using System.Web;
 using System.Windows.Forms;
@@ -29,6 +30,15 @@ namespace PeldeRia.Tests
 			Assert.False(File.Exists(file));
 			log.Dispose();
 			Assert.Matches(@"^plain 1\r?\n\d\d:\d\d:\d\d timed\r?\n$", File.ReadAllText(file));
+		}
+
+		[Fact]
+		public void BkLogFileTimerCallbackRunningAfterDisposeEndsQuietly()
+		{
+			BkLogFile log = new BkLogFile(Path.Combine(TestUtil.TempDir(), "bk.log"), 3600);
+			log.Dispose();
+			// a timer callback that was already under way when Dispose ran
+			typeof(BkLogFile).GetMethod("OnTimer", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(log, new object[] { log });
 		}
 
 		[Fact]
@@ -74,13 +84,14 @@ namespace PeldeRia.Tests
 		public void CmdLineArgsParsesSwitchesAndValues()
 		{
 			CmdLineArgs args = new CmdLineArgs(new[] { "-a", "1", "--Bee=2", "/c:3", "/d=\"four 4\"", "/flag",
-				"/e", "'five'", "stray", "/a=again", "/last" });
+				"/e", "'five'", "stray", "/a=again", "/at", "10:30", "/last" });
 			Assert.Equal("1", args["A"]);
 			Assert.Equal("2", args["bee"]);
 			Assert.Equal("3", args["c"]);
 			Assert.Equal("four 4", args["d"]);
 			Assert.Equal("true", args["flag"]);
 			Assert.Equal("five", args["e"]);
+			Assert.Equal("10:30", args["at"]);
 			Assert.Equal("true", args["last"]);
 			Assert.Null(args["stray"]);
 		}

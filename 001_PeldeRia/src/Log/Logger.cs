@@ -66,7 +66,13 @@ namespace PeldeRia.Log
 				throw new Exception("Missing <" + LOGGER_CONFIG_SECTION + "> node");
 
 			LoggerSectionHandler handler = new LoggerSectionHandler();
-			m_arrSinkList = (ArrayList)handler.Create(null, null, node);
+			ArrayList arrSinkList = (ArrayList)handler.Create(null, null, node);
+			lock (m_objLock)
+			{
+				// The sinks being replaced are ended first, so their buffers are written out.
+				Fini();
+				m_arrSinkList = arrSinkList;
+			}
 		}
 		public static void LogException(Exception ex)
 		{

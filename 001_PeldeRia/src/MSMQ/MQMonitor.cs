@@ -54,7 +54,8 @@ namespace PeldeRia.MSMQ
 		{
 			try
 			{
-				m_queue.Close();
+				if (m_queue != null)
+					m_queue.Close();
 			}
 			catch(Exception ex)
 			{

@@ -186,11 +186,14 @@ namespace PeldeRia.MSMQ
 		}
 		private void CloseQueue ()
 		{
-			if (m_queue != null) {
-				try {
-					m_queue.Close ();
-				} finally {
-					m_queue  = null;
+			// The read thread, the timer thread and Stop may close it at once.
+			lock (m_timerLock) {
+				if (m_queue != null) {
+					try {
+						m_queue.Close ();
+					} finally {
+						m_queue  = null;
+					}
 				}
 			}
 		}

@@ -75,14 +75,15 @@ namespace PeldeRia.Threading
 		public override void OnThreadProc ()
 		{
 			bool fExit = false;
-			// Any failure, such as a file that is missing or shrank, restarts the whole read from
-			// the top.
+			// Any failure, such as a file that is missing, locked or shrank, restarts the read from
+			// the top after WAITOPEN ms, skipping the lines already reported; Stop ends the wait.
 			while (!fExit)	// thread 不會立即結束
 			{
 				try {
 					fExit = DoThreadProc();
 				}
 				catch (Exception ) {
+					fExit = CheckExit ( _WAITOPEN);
 				}
 			}
 		}
@@ -123,12 +124,17 @@ namespace PeldeRia.Threading
 					// The file is reopened on each batch so the reader sees data appended since
 					// the last pass.
 					sr = OpenFile (m_sFileName, lOffset);
+					long lLength = sr.BaseStream.Length;
 					for (int i=0; i<_BATCHSIZE; i++) {
 						if (sr.Peek() < 0 )
 							break;
 						sLine = sr.ReadLine();
+						// A last line whose CRLF is not written yet is read again on the next pass.
+						if (lOffset + GetByteCount (sr, sLine) > lLength)
+							break;
 						++n;
 						lOffset += GetByteCount (sr, sLine);
+						m_nLineCount = n;
 						SendNotify (dFile, n, sLine);
 					}
 					CloseFile (sr);

@@ -78,6 +78,12 @@ namespace PeldeRia.Threading
 				{
 					m_thread.Abort();
 				}
+				else
+				{
+					// The thread is done with both events, so their handles are released.
+					m_eventStop.Close();
+					m_eventStopped.Close();
+				}
 			}
 			catch (Exception ) {
 			}

@@ -61,13 +61,15 @@ namespace PeldeRia.Utility
 		}
 		private void Stop ()
 		{
-			try {
-				if (m_timer != null)
-					m_timer.Dispose ();
-			} catch {
-			}
-			finally {
-				m_timer =null;
+			lock (m_lock) {
+				try {
+					if (m_timer != null)
+						m_timer.Dispose ();
+				} catch {
+				}
+				finally {
+					m_timer =null;
+				}
 			}
 			Flush ();
 		}
@@ -119,11 +121,17 @@ namespace PeldeRia.Utility
 		}
 		private void OnTimer (object objSender) 
 		{
-			// The timer is paused during the flush so that callbacks do not overlap; this throws
-			// if Stop has already cleared m_timer.
-			m_timer.Change(System.Threading.Timeout.Infinite, m_nFlushFreq*1000);
+			// The timer is paused during the flush so that callbacks do not overlap; once Stop has
+			// cleared m_timer, the callback leaves the timer alone.
+			lock (m_lock) {
+				if (m_timer == null) return ;
+				m_timer.Change(System.Threading.Timeout.Infinite, m_nFlushFreq*1000);
+			}
 			Flush ();
-			m_timer.Change(m_nFlushFreq*1000, m_nFlushFreq*1000);
+			lock (m_lock) {
+				if (m_timer != null)
+					m_timer.Change(m_nFlushFreq*1000, m_nFlushFreq*1000);
+			}
 		}
 	}
 }

@@ -36,6 +36,10 @@ namespace PeldeRia.Utility
 			{
 				// Look for new parameters (-,/ or --) and a possible enclosed value (=:)
 				Parts = Spliter.Split(Txt,3);
+				// A word with no leading -, -- or / that follows a parameter is its whole value,
+				// colons and equal signs included, e.g. "/at 10:30".
+				if (Parameter != null && Parts[0] != "")
+					Parts = new string[] { Txt };
 
 				switch(Parts.Length)
 				{

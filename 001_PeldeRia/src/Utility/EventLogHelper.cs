@@ -36,6 +36,7 @@ namespace PeldeRia.Utility
                 else
                     eventType = EventLogEntryType.Error;
                 eventLog.WriteEntry(sLog, eventType, nEventID );
+                eventLog.Close();
             }
             catch (Exception )
             {

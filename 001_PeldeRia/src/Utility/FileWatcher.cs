@@ -46,7 +46,12 @@ namespace PeldeRia.Utility
         {
             if (!CheckFileContent(e.FullPath))
                 return;
-            m_watcher.EnableRaisingEvents = false;
+            lock (this)
+            {
+                if (m_watcher == null)
+                    return;
+                m_watcher.EnableRaisingEvents = false;
+            }
             if (m_pNotify != null)
             {
                 try
@@ -57,7 +62,12 @@ namespace PeldeRia.Utility
                 {
                 }
             }
-            m_watcher.EnableRaisingEvents = true;
+            lock (this)
+            {
+                // Dispose may have run meanwhile; a disposed watcher stays off.
+                if (m_watcher != null)
+                    m_watcher.EnableRaisingEvents = true;
+            }
         }
         /// <summary>
         /// Can be called more than once; after the first call m_watcher is null and nothing more
@@ -65,18 +75,21 @@ namespace PeldeRia.Utility
         /// </summary>
         public void Dispose()
         {
-            if (m_watcher != null)
+            lock (this)
             {
-                try
+                if (m_watcher != null)
                 {
-                    m_watcher.Dispose();
-                }
-                catch
-                {
-                }
-                finally
-                {
-                    m_watcher = null;
+                    try
+                    {
+                        m_watcher.Dispose();
+                    }
+                    catch
+                    {
+                    }
+                    finally
+                    {
+                        m_watcher = null;
+                    }
                 }
             }
         }
