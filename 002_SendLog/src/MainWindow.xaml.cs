@@ -150,6 +150,8 @@ namespace SendLog
             {
                 return;
             }
+            // One send at a time: every send ends by closing the program, so OK stays off.
+            button_OK.IsEnabled = false;
 
             try
             {
@@ -327,7 +329,10 @@ namespace SendLog
                 this.progressBarText.Text = "正在壓縮檔案...";
             });
 
-            ZipFile(sDir);
+            if (!ZipFile(sDir))
+            {
+                return;
+            }
 
             this.Dispatcher.Invoke(() =>
             {
@@ -341,7 +346,7 @@ namespace SendLog
             this.SendLog();
         }
 
-        private void ZipFile(string sDir)
+        private bool ZipFile(string sDir)
         {
             //壓縮檔案
             try
@@ -404,10 +409,14 @@ namespace SendLog
                 // the final zip length.
                 _scopedTimer.Dispose();
                 _scopedTimer = null;
+                return true;
             }
             catch (Exception ex)
             {
+                // No zip to time, and none to upload: the program only shuts down.
+                _scopedTimer = null;
                 ShowMsgAndExit(LogLevel.Error, $"壓縮檔案失敗: {ex.Message}");
+                return false;
             }
         }
 
