@@ -129,11 +129,12 @@ namespace PeldeRia.Threading
 						if (sr.Peek() < 0 )
 							break;
 						sLine = sr.ReadLine();
+						int nBytes = GetByteCount (sr, sLine);
 						// A last line whose CRLF is not written yet is read again on the next pass.
-						if (lOffset + GetByteCount (sr, sLine) > lLength)
+						if (lOffset + nBytes > lLength)
 							break;
 						++n;
-						lOffset += GetByteCount (sr, sLine);
+						lOffset += nBytes;
 						m_nLineCount = n;
 						SendNotify (dFile, n, sLine);
 					}

@@ -10,6 +10,7 @@ namespace PeldeRia.Utility
     {
         protected FileSystemWatcher m_watcher = null;
         private IFileWatcherNotify m_pNotify = null;
+        private object m_lock = new object();
 
         public FileWatcher()
         {
@@ -46,7 +47,7 @@ namespace PeldeRia.Utility
         {
             if (!CheckFileContent(e.FullPath))
                 return;
-            lock (this)
+            lock (m_lock)
             {
                 if (m_watcher == null)
                     return;
@@ -62,7 +63,7 @@ namespace PeldeRia.Utility
                 {
                 }
             }
-            lock (this)
+            lock (m_lock)
             {
                 // Dispose may have run meanwhile; a disposed watcher stays off.
                 if (m_watcher != null)
@@ -75,7 +76,7 @@ namespace PeldeRia.Utility
         /// </summary>
         public void Dispose()
         {
-            lock (this)
+            lock (m_lock)
             {
                 if (m_watcher != null)
                 {
