@@ -48,7 +48,6 @@ namespace PeldeRia.Tests
 			return list.ToArray();
 		}
 
-		// L1
 		[Fact]
 		public void ConfiguredSinksFilterByLevelAndEnableAndSkipUnloadableTypes()
 		{
@@ -138,7 +137,7 @@ namespace PeldeRia.Tests
 			AppDomain.CurrentDomain.SetData("result", Reports());
 		}
 
-		// L1 and L4: with no configuration, errors go to the event log
+		// With no configuration, errors go to the event log
 		[Fact]
 		public void WithoutConfigurationErrorsGoToTheEventLog()
 		{
@@ -152,7 +151,6 @@ namespace PeldeRia.Tests
 			Logger.LogError("loud");
 		}
 
-		// L2
 		[Fact]
 		public void FileLoggerSinkWritesTaggedLinesToTheDatedFile()
 		{
@@ -179,7 +177,6 @@ namespace PeldeRia.Tests
 			Assert.Matches(@"^\d\d:\d\d:\d\d \[FATAL\] m\r?\n\d\d:\d\d:\d\d \[\*\*\*\*\*\] odd\r?\n\d\d:\d\d:\d\d plain\r?\n$", text);
 		}
 
-		// L3
 		[Fact]
 		public void ConsoleLoggerWritesEachEntry()
 		{
@@ -199,7 +196,6 @@ namespace PeldeRia.Tests
 			Assert.StartsWith("to console" + NL + "Exception:ex" + NL, output.ToString());
 		}
 
-		// L4
 		[Fact]
 		public void EventLoggerSinkWritesItsApplicationAndEventId()
 		{
@@ -224,7 +220,6 @@ namespace PeldeRia.Tests
 			Assert.Equal(new[] { "7 Information a", "7 Warning b", "7 Error c" }, Events("Helper"));
 		}
 
-		// L5
 		[Fact]
 		public void AlertEntryRoundTripsThroughXml()
 		{
@@ -246,7 +241,6 @@ namespace PeldeRia.Tests
 			Assert.Null(AlertEntry.Parse(xml));
 		}
 
-		// L6
 		[Fact]
 		public void ExceptionFormaterWalksTheInnerChain()
 		{

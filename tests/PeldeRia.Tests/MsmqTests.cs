@@ -35,7 +35,6 @@ namespace PeldeRia.Tests
 			}
 		}
 
-		// L7
 		[Fact]
 		public void SentMessageIsReceivedWithItsLabelAndBody()
 		{
@@ -68,7 +67,6 @@ namespace PeldeRia.Tests
 			Assert.Equal(new[] { "PeldeRia.MSMQLogger:e" }, Drain(errors));
 		}
 
-		// L5
 		[Fact]
 		public void LogAlertReachesTheAlertQueue()
 		{
@@ -86,7 +84,6 @@ namespace PeldeRia.Tests
 			Assert.Empty(Drain(strQueue));
 		}
 
-		// L8
 		[Fact]
 		public void MQMonitorRaisesEachMessageRead()
 		{
@@ -107,7 +104,6 @@ namespace PeldeRia.Tests
 			Assert.Null(monitor.Queue);
 		}
 
-		// L9
 		[Fact]
 		public void MQMonitor2ConnectsReadsReconnectsAndStops()
 		{

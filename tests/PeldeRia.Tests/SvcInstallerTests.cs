@@ -16,7 +16,6 @@ namespace PeldeRia.Tests
 		}
 	}
 
-	// L22
 	public class SvcInstallerTests
 	{
 		static readonly string Exe = typeof(ProbeInstaller).Assembly.Location;

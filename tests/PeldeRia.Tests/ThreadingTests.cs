@@ -41,7 +41,6 @@ namespace PeldeRia.Tests
 			}
 		}
 
-		// L10
 		[Fact]
 		public void WorkerThreadRunsUntilStopAndThenExits()
 		{
@@ -74,7 +73,6 @@ namespace PeldeRia.Tests
 			Assert.False(timer.IsRunning());
 		}
 
-		// L11
 		[Fact]
 		public void ReqThreadHandlesRequestsInOrder()
 		{
@@ -105,7 +103,6 @@ namespace PeldeRia.Tests
 			Assert.Equal("kept", req);
 		}
 
-		// L12
 		[Fact]
 		public void TaskRunsOnStartAndAgainOnRefresh()
 		{
@@ -146,7 +143,6 @@ namespace PeldeRia.Tests
 			}
 		}
 
-		// L13
 		[Fact]
 		public void FileMonitorSkipsLinesThenReportsNewOnes()
 		{

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace PeldeRia.Tests
 {
-	// L23, against a server of the test's own on 127.0.0.1
+	// Against a server of the test's own on 127.0.0.1
 	public class UrlHelperTests : IDisposable
 	{
 		static readonly Encoding Big5 = Encoding.GetEncoding(950);

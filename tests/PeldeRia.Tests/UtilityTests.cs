@@ -18,7 +18,6 @@ namespace PeldeRia.Tests
 		static readonly Encoding Big5 = Encoding.GetEncoding(950);
 		static readonly string Today = DateTime.Today.ToString("yyyyMMdd");
 
-		// L14
 		[Fact]
 		public void BkLogFileWritesItsBufferOnDispose()
 		{
@@ -79,7 +78,6 @@ namespace PeldeRia.Tests
 			Assert.Equal(@".\" + Today + ".log", new DailyLogFile().GetFileName());
 		}
 
-		// L15
 		[Fact]
 		public void CmdLineArgsParsesSwitchesAndValues()
 		{
@@ -96,7 +94,7 @@ namespace PeldeRia.Tests
 			Assert.Null(args["stray"]);
 		}
 
-		// L16, in a new program: a web request makes System.Web take over this one's configuration
+		// In a new program: a web request makes System.Web take over this one's configuration
 		[Fact]
 		public void ConfigUtilReadsTheCallersAppSettings()
 		{
@@ -117,7 +115,6 @@ namespace PeldeRia.Tests
 				ConfigUtil.GetValue("Empty", "dflt"), ConfigUtil.GetIntValue("Number").ToString(), ConfigUtil.GetIntValue("Missing", 7).ToString(), strError });
 		}
 
-		// L17
 		[Fact]
 		public void DBConvertHandlesNullsAndFallbacks()
 		{
@@ -154,7 +151,6 @@ namespace PeldeRia.Tests
 			Assert.Null(DBHelper.DataSetToArray(empty));
 		}
 
-		// L18
 		[Fact]
 		public void DlgCheckReadsIntegersWithinBounds()
 		{
@@ -209,7 +205,6 @@ namespace PeldeRia.Tests
 			}
 		}
 
-		// L19
 		[Fact]
 		public void FileHelperMakesFoldersAndReadsText()
 		{
@@ -224,7 +219,6 @@ namespace PeldeRia.Tests
 			Assert.Equal("測試", FileHelper.ReadTextFile(file, Encoding.UTF8));
 		}
 
-		// L20
 		[Fact]
 		public void XmlConfigLoadsAndReloadsItsFile()
 		{
@@ -283,7 +277,6 @@ namespace PeldeRia.Tests
 			Assert.Equal("&amp;&lt;a&gt;&quot;&apos;", XmlUtil.XmlEncode("&<a>\"'"));
 		}
 
-		// L21
 		[Fact]
 		public void RequestParamReadsQueryHeadersAndDefaults()
 		{
