@@ -239,11 +239,11 @@ namespace PeldeRia.Log
 			lock (m_objLock)
 			{
 				// do custom sink first
-				foreach (ILogSink include in m_customSinkList)
+				foreach (ILogSink customSink in m_customSinkList)
 				{
 					try
 					{
-						include.Report(entry, null);
+						customSink.Report(entry, null);
 					}
 					catch
 					{
@@ -320,12 +320,12 @@ namespace PeldeRia.Log
 			lock (m_objLock)
 			{
 				// do custom sink first
-				foreach (ILogSink include in m_customSinkList)
+				foreach (ILogSink customSink in m_customSinkList)
 				{
 					try
 					{
-						if (include is ILogAlert)
-							((ILogAlert)include).LogAlert(alert);
+						if (customSink is ILogAlert)
+							((ILogAlert)customSink).LogAlert(alert);
 					}
 					catch
 					{

@@ -132,8 +132,8 @@ namespace PeldeRia.MSMQ
 				{
 					SetStartReadTime();
 					try {
-						Message a_msg = m_queue.Receive (ts);
-						OnMessage (a_msg);
+						Message msg = m_queue.Receive (ts);
+						OnMessage (msg);
 					}
 					catch (Exception ex) 
 					{

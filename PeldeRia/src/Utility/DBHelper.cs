@@ -49,22 +49,22 @@ namespace PeldeRia.Utility
 		/// </summary>
 		public static object[] DataSetToArray(DataSet ds)
 		{
-			DataTable tblProcessList = ds.Tables[0];
-			int nRows = tblProcessList.Rows.Count;
-			int nColumns = tblProcessList.Columns.Count;
+			DataTable tbl = ds.Tables[0];
+			int nRows = tbl.Rows.Count;
+			int nColumns = tbl.Columns.Count;
 
 			if (nRows==0 || nColumns==0)
 				return null;
 
-			object[] arrProcesses = new object[nRows*nColumns];
+			object[] arrValues = new object[nRows*nColumns];
 
 			for (int i=0; i<nRows; i++)
 			{
-				DataRow row = tblProcessList.Rows[i];
+				DataRow row = tbl.Rows[i];
 				for (int j=0; j<nColumns; j++)
-					arrProcesses[i*nColumns+j] = row[j];
+					arrValues[i*nColumns+j] = row[j];
 			}
-			return arrProcesses;
+			return arrValues;
 		}
 	}
 }

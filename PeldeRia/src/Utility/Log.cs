@@ -16,7 +16,7 @@ namespace PeldeRia.Utility
         /// </summary>
         public static void WriteWithTime(string sFileName, bool fMilliSecond, string sFormat, params object[] arg)
         {
-            string s1 = string.Format(sFormat, arg);
+            string sText = string.Format(sFormat, arg);
             DateTime t = DateTime.Now;
             string sTime;
             if (fMilliSecond)
@@ -24,9 +24,9 @@ namespace PeldeRia.Utility
             else
                 sTime = string.Format("{0:HH:mm:ss}", t);
 
-            // s1 goes in as an argument rather than as the format, so braces in the
+            // sText goes in as an argument rather than as the format, so braces in the
             // already-formatted text are written as they are.
-            Write(sFileName, "{0} {1}", sTime, s1);
+            Write(sFileName, "{0} {1}", sTime, sText);
         }
         /// <summary>
         /// sFileName is relative to the folder of this library's assembly; an absolute path is kept

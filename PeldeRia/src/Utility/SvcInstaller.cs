@@ -204,26 +204,26 @@ namespace PeldeRia.Utility
 
             // ManagedInstallerClass installs when no /u is given, so only uninstall needs an added
             // switch.
-            ArrayList arrNone = new ArrayList();
+            ArrayList arrInstallArgs = new ArrayList();
             if (fUninstall)
-                arrNone.Add("/u");      // add the uninstall command
+                arrInstallArgs.Add("/u");      // add the uninstall command
 
             // Only these four options are passed on, and empty values are dropped, so the
             // installer sees them as absent.
-            string[] arrArgs = {"name", "account", "user", "password"};
+            string[] arrOptions = {"name", "account", "user", "password"};
 
-            foreach (string s in arrArgs)
+            foreach (string s in arrOptions)
             {
                 string sValue = cmdLine[s];
                 if (sValue != null && sValue != "")
-                    arrNone.Add(string.Format("/{0}={1}", s, sValue));
+                    arrInstallArgs.Add(string.Format("/{0}={1}", s, sValue));
             }
             // The assembly path goes last, after all the options.
-            arrNone.Add(strExePath);
+            arrInstallArgs.Add(strExePath);
 
             // Runs the installer inside this process, so the caller needs rights to install
             // services.
-            ManagedInstallerClass.InstallHelper((string[])arrNone.ToArray(typeof(string)));
+            ManagedInstallerClass.InstallHelper((string[])arrInstallArgs.ToArray(typeof(string)));
             return true;
         }
 	}

@@ -30,7 +30,7 @@ namespace PeldeRia.Utility
 		/// <summary>
 		/// Keys are stored in upper case, which makes GetValue lookups case-insensitive.
 		/// </summary>
-		private Hashtable m_cmdList = new Hashtable();
+		private Hashtable m_itemList = new Hashtable();
 		#endregion
 
 		#region Protected Fileds
@@ -145,11 +145,11 @@ namespace PeldeRia.Utility
 			m_lock.AcquireReaderLock(READLOCK_TIMEOUT);
 			try
 			{
-				ConfigFile cmd=null;
-				if(m_cmdList.ContainsKey(strID.ToUpper()))
+				ConfigItem item=null;
+				if(m_itemList.ContainsKey(strID.ToUpper()))
 				{
-					cmd = (ConfigFile)m_cmdList[strID.ToUpper()];
-					return cmd.value;
+					item = (ConfigItem)m_itemList[strID.ToUpper()];
+					return item.Value;
 				}
 				else
 					return "";
@@ -222,15 +222,15 @@ namespace PeldeRia.Utility
 
 				{
 					//以下代码放在m_lock内,确保线程安全
-					m_cmdList.Clear();
+					m_itemList.Clear();
 					foreach(XmlNode el in xnlKeys)
 					{
 						try
 						{
 							// A bad entry is skipped on its own. If a key appears twice, the later
 							// entry wins.
-							ConfigFile cmd = ConfigFile.Parse(el);
-							m_cmdList[cmd.Key.ToUpper()] = cmd;
+							ConfigItem item = ConfigItem.Parse(el);
+							m_itemList[item.Key.ToUpper()] = item;
 						}
 						catch
 						{
@@ -247,28 +247,28 @@ namespace PeldeRia.Utility
 	}
 
 	//一个配置文件内容
-	class ConfigFile
+	class ConfigItem
 	{
 		public string Key;	//配置key
-		public string value;	//配置值
+		public string Value;	//配置值
 
 		/// <summary>
 		/// Both key and value are required and trimmed; an empty or whitespace-only value is
 		/// rejected.
 		/// </summary>
-		public static ConfigFile Parse (XmlNode node)
+		public static ConfigItem Parse (XmlNode node)
 		{
-			ConfigFile cmdInfo = new ConfigFile();
+			ConfigItem item = new ConfigItem();
 
-			cmdInfo.Key = XmlUtil.GetAttr_String(node, "key");
-			if(cmdInfo.Key=="")
+			item.Key = XmlUtil.GetAttr_String(node, "key");
+			if(item.Key=="")
 				throw new Exception("Missing @key attribute");
 
-			cmdInfo.value = XmlUtil.GetAttr_String(node, "value");
-			if(cmdInfo.value=="")
+			item.Value = XmlUtil.GetAttr_String(node, "value");
+			if(item.Value=="")
 				throw new Exception("Missing @value attribute");
 
-			return cmdInfo;
+			return item;
 		}		
 	}
 
