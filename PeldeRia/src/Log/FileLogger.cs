@@ -68,9 +68,9 @@ namespace PeldeRia.Log
 			// Every tag is five characters wide; levels outside 0-2 print as asterisks.
 			switch(Level)
 			{
-				case 0: return "INFO ";
-				case 1: return "ERR  ";
-				case 2: return "FATAL";
+				case LogEntry.LEVEL_INFO: return "INFO ";
+				case LogEntry.LEVEL_ERROR: return "ERR  ";
+				case LogEntry.LEVEL_FATAL: return "FATAL";
 				default: return "*****";
 			}
 		}

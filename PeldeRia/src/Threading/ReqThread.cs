@@ -1,6 +1,5 @@
 using System;
 using System.Threading;
-using PeldeRia.Threading;
 
 namespace PeldeRia.Threading
 {
@@ -15,12 +14,10 @@ namespace PeldeRia.Threading
 		public delegate void RequestEventHandler ( object sender, object objReq);
 		public delegate void TimeoutEventHandler ( object sender);
 		public delegate void StopEventHandler ( object sender);
-#pragma warning disable 67
 		public event StartEventHandler		StartEvent;
 	        public event RequestEventHandler	RequestEvent;
         	public event TimeoutEventHandler	TimeoutEvent;
 	        public event StopEventHandler		StopEvent;
-#pragma warning restore 67
 		public ReqThread()
 		{
 		}

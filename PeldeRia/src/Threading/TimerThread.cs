@@ -37,9 +37,7 @@ namespace PeldeRia.Threading
 		}
 		public delegate void TimerEventHandler (object objSender);
 
-#pragma warning disable 67
 		public event TimerEventHandler TimerEvent;
-#pragma warning restore 67
 		public TimerThread ()
 		{
 		}

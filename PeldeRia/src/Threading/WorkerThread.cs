@@ -115,13 +115,7 @@ namespace PeldeRia.Threading
 		{
 			WaitHandle[] wait_any = new WaitHandle[1];
 			wait_any[0] = this.StopEventHandle;
-			int nHandle = WaitHandle.WaitAny ( wait_any ); 
-			if (nHandle == WaitHandle.WaitTimeout) 
-			{
-				return ;
-			} else {
-				return ;
-			}
+			WaitHandle.WaitAny ( wait_any );
 		}
 		public virtual void OnExitThread () 
 		{

@@ -51,7 +51,7 @@ namespace PeldeRia.Utility
                     // An empty string gives 0; any other text goes to Int32.Parse, which throws on
                     // text that is not a number.
                     if (s == "") return 0;
-                    return Int32.Parse((string)s);
+                    return Int32.Parse(s);
                 }
                 else if (o.GetType() == Type.GetType("System.Decimal"))
                 {

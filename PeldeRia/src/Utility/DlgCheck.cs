@@ -27,8 +27,7 @@ namespace PeldeRia.Utility
 			// InvalidNumberException.
 			try
 			{
-				int n = Int32.Parse(textBox.Text);
-				return n;
+				return Int32.Parse(textBox.Text);
 			}
 			catch (Exception)
 			{

@@ -88,13 +88,9 @@ namespace PeldeRia.Utility
 					if(response.StatusCode != HttpStatusCode.OK)
 						throw new UrlException(strUrl, new Exception(string.Format("HTTP status code={0}", response.StatusCode)));
 
-					StreamReader sr = null;
-					string strResult = "";
-
-					using(sr = new StreamReader(response.GetResponseStream(), encoding))
+					using(StreamReader sr = new StreamReader(response.GetResponseStream(), encoding))
 					{
-						strResult = sr.ReadToEnd();
-						return strResult;
+						return sr.ReadToEnd();
 					}
 				}
 			}
@@ -254,7 +250,6 @@ namespace PeldeRia.Utility
 		{
 			using(Stream receiveStream = response.GetResponseStream())
 			{
-				byte[ ] arr;
 				BinaryReader sr = null;
 
 				try
@@ -268,8 +263,7 @@ namespace PeldeRia.Utility
 							// ReadBytes can return fewer bytes than ContentLength if the
 							// connection ends early. A length above int.MaxValue overflows the
 							// cast.
-							arr = sr.ReadBytes((int) response.ContentLength);
-							return arr;
+							return sr.ReadBytes((int) response.ContentLength);
 						}
 					}
 			

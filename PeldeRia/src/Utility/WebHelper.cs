@@ -56,8 +56,7 @@ namespace PeldeRia.Utility
 		{
 			try
 			{
-				DateTime dResult = GetDateParam(sParamName);
-				return dResult;
+				return GetDateParam(sParamName);
 			}
 			catch(Exception)
 			{
@@ -77,8 +76,7 @@ namespace PeldeRia.Utility
 			int nMonth = int.Parse(sDate.Substring(4, 2));
 			int nDay = int.Parse(sDate.Substring(6, 2));
 
-			DateTime dResult = new DateTime(nYear, nMonth, nDay, 0, 0, 0, 0);
-			return dResult;
+			return new DateTime(nYear, nMonth, nDay, 0, 0, 0, 0);
 		}
 	}
 }

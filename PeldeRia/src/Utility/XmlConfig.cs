@@ -145,11 +145,9 @@ namespace PeldeRia.Utility
 			m_lock.AcquireReaderLock(READLOCK_TIMEOUT);
 			try
 			{
-				ConfigItem item=null;
 				if(m_itemList.ContainsKey(strID.ToUpper()))
 				{
-					item = (ConfigItem)m_itemList[strID.ToUpper()];
-					return item.Value;
+					return ((ConfigItem)m_itemList[strID.ToUpper()]).Value;
 				}
 				else
 					return "";
