@@ -213,8 +213,8 @@ namespace SendLog
 
             //使用正則表達式判斷是否符合身分證號格式
             regex = new Regex(@"^[A-Za-z]{1}[0-9]{9}$");
-            bool bInvaild = string.IsNullOrWhiteSpace(strUID) || !regex.IsMatch(strUID);
-            if (bInvaild)
+            bool bInvalid = string.IsNullOrWhiteSpace(strUID) || !regex.IsMatch(strUID);
+            if (bInvalid)
             {
                 MessageBox.Show("身分證號輸入有誤！");
                 return false;
@@ -223,11 +223,11 @@ namespace SendLog
             //A~Z為10~35(A:10;B:11..H:17;J:18;K:19;L:20;M:21;N:22;P:23;Q:24;R:25;S:26;T:27;U:28;V:29;X:30;Y:31;W:32;Z:33;I:34;O:35)
             int[] siPowers = new int[10];
             string[] sCode = new string[26] { "A", "B", "C", "D", "E", "F", "G", "H", "J", "K", "L", "M", "N", "P", "Q", "R", "S", "T", "U", "V", "X", "Y", "W", "Z", "I", "O" };
-            string s1 = strUID.Substring(0, 1);
-            s1 = s1.ToUpper();
+            string sLetter = strUID.Substring(0, 1);
+            sLetter = sLetter.ToUpper();
             for (int i = 0; i < sCode.Length; i++)
             {
-                if (sCode[i] == s1)
+                if (sCode[i] == sLetter)
                 {
                     // Every letter matches, because the table holds all 26. For example, 'A' is at
                     // index 0 and becomes 10, giving siPowers[0] = 1 and siPowers[1] = 0 * 9 = 0.
@@ -275,17 +275,17 @@ namespace SendLog
         }
         private bool IsEMail(string strEMail)
         {
-            bool bInvaild = string.IsNullOrWhiteSpace(strEMail) || !Regex.IsMatch(strEMail, @"\A(?:[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?)\Z", RegexOptions.IgnoreCase);
-            if (bInvaild)
+            bool bInvalid = string.IsNullOrWhiteSpace(strEMail) || !Regex.IsMatch(strEMail, @"\A(?:[a-z0-9!#$%&'*+/=?^_`{|}~-]+(?:\.[a-z0-9!#$%&'*+/=?^_`{|}~-]+)*@(?:[a-z0-9](?:[a-z0-9-]*[a-z0-9])?\.)+[a-z0-9](?:[a-z0-9-]*[a-z0-9])?)\Z", RegexOptions.IgnoreCase);
+            if (bInvalid)
             {
                 MessageBox.Show("E-Mail 輸入有誤！");
                 return false;
             }
             return true;
         }
-        private bool IsProblem(string strName)
+        private bool IsProblem(string strProblem)
         {
-            if (string.IsNullOrWhiteSpace(strName))
+            if (string.IsNullOrWhiteSpace(strProblem))
             {
                 MessageBox.Show("問題描述輸入有誤！");
                 return false;
@@ -597,11 +597,11 @@ namespace SendLog
                     // Each finished part adds an equal share of the percentage. With 4 parts the
                     // increment is 25, so part 2 shows 25% while it uploads.
                     double progressBarIncrement = 1.0 / updateSplitFileFullPaths.Count * 100;
-                    ScopedTimer _scopedTimer2 = null;
+                    ScopedTimer partTimer = null;
 
                     foreach (string splitFileFullPath in updateSplitFileFullPaths)
                     {
-                        _scopedTimer2 = new ScopedTimer($"Upload Part {fileIndex}/{updateSplitFileFullPaths.Count}", (string name, TimeSpan elapsed) =>
+                        partTimer = new ScopedTimer($"Upload Part {fileIndex}/{updateSplitFileFullPaths.Count}", (string name, TimeSpan elapsed) =>
                         {
                             _logger.Log(LogLevel.Information, $"{name} completed in {(elapsed.TotalMilliseconds / 1000):F3} s");
                         });
@@ -637,8 +637,8 @@ namespace SendLog
 
                         if (tcs.Task.IsCanceled)
                         {
-                            _scopedTimer2?.Dispose();
-                            _scopedTimer2 = null;
+                            partTimer?.Dispose();
+                            partTimer = null;
                             ShowMsgAndExit(LogLevel.Error, "Log 上傳取消！");
                             uploadSucc = false;
                             break;
@@ -646,15 +646,15 @@ namespace SendLog
 
                         if (tcs.Task.Exception != null)
                         {
-                            _scopedTimer2?.Dispose();
-                            _scopedTimer2 = null;
+                            partTimer?.Dispose();
+                            partTimer = null;
                             ShowMsgAndExit(LogLevel.Error, $"Log 上傳失敗, {tcs.Task.Exception}", tcs.Task.Exception);
                             uploadSucc = false;
                             break;
                         }
 
-                        _scopedTimer2?.Dispose();
-                        _scopedTimer2 = null;
+                        partTimer?.Dispose();
+                        partTimer = null;
                         fileIndex++;
                         progressBarValue += progressBarIncrement;
                     }
@@ -683,13 +683,13 @@ namespace SendLog
         private string GenerateSendLogHeaderValue(string fileName)
         {
             // UID+_+檔案日期(yyyyMMddHHmmss)+_+hash
-            string strHashCoe = HashFile(fileName);
+            string strHash = HashFile(fileName);
             // The header carries the file's creation time, not its write time, formatted as
             // yyyyMMddHHmmss.
-            string strModifiedDateTime = File.GetCreationTime(fileName).ToString("yyyyMMddHHmmss");
+            string strFileDateTime = File.GetCreationTime(fileName).ToString("yyyyMMddHHmmss");
             // The value has the form "UID_yyyyMMddHHmmss_hash", and is encrypted before it is
             // sent.
-            string strValue = StrUID + "_" + strModifiedDateTime + "_" + strHashCoe;
+            string strValue = StrUID + "_" + strFileDateTime + "_" + strHash;
             return JDEncrypt(strValue);
         }
 
@@ -828,7 +828,7 @@ namespace SendLog
         {
             try
             {
-                ///讀取各項設定檔
+                //讀取各項設定檔
                 string configProtocol = "https";
                 string uploadProtocol = "https";
                 _logger.Log(LogLevel.Information, $"Config Protocol: {configProtocol}, Upload Protocol: {uploadProtocol}");
